@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text;
 using Xunit;
 
 namespace AMMTREST.Tests
@@ -15,7 +14,7 @@ namespace AMMTREST.Tests
             using (Webhook webhook = new Webhook(400))
             {
                 string tempDir = TestEnv.setUp("US", webhook.m_strURL, TestEnv.TITLE, logLevel);
-                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS, new UTF8Encoding(false));
+                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS, TestEnv.ENC_UTF8);
 
                 TestEnv.runExe(report);
 
@@ -34,7 +33,7 @@ namespace AMMTREST.Tests
             {
                 // Each of the three standard lines of a run is longer than half of this size.
                 string tempDir = TestEnv.setUp("US", webhook.m_strURL, TestEnv.TITLE, null, "120");
-                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS, new UTF8Encoding(false));
+                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS, TestEnv.ENC_UTF8);
 
                 TestEnv.runExe(report);
 

@@ -6,7 +6,6 @@ namespace AMMTREST.Tests
     public class ReportRuleTests
     {
         private static readonly Encoding ENC_SJIS = Encoding.GetEncoding("shift_jis");
-        private static readonly Encoding ENC_UTF8 = new UTF8Encoding(false);
 
         // Japanese unless InstallType is "US" in any case; a Japanese report is read as Shift_JIS.
         [Theory]
@@ -18,7 +17,7 @@ namespace AMMTREST.Tests
             using (Webhook webhook = new Webhook(200))
             {
                 string tempDir = TestEnv.setUp(installType, webhook.m_strURL, TestEnv.TITLE);
-                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS_JP, isJP ? ENC_SJIS : ENC_UTF8);
+                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS_JP, isJP ? ENC_SJIS : TestEnv.ENC_UTF8);
 
                 Assert.Equal(0, CTeamsReport.sendDataToTeamsMain(report));
 
@@ -38,7 +37,7 @@ namespace AMMTREST.Tests
                 // Status 0: nothing listens on the URL.
                 string url = httpStatus == 0 ? "http://127.0.0.1:" + TestEnv.freePort() + "/" : webhook.m_strURL;
                 string tempDir = TestEnv.setUp("US", url, TestEnv.TITLE);
-                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS, ENC_UTF8);
+                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS, TestEnv.ENC_UTF8);
 
                 Assert.Equal(expected, CTeamsReport.sendDataToTeamsMain(report));
             }
@@ -57,7 +56,7 @@ namespace AMMTREST.Tests
             {
                 string title = fault == "title over 50" ? new string('T', 51) : TestEnv.TITLE;
                 string tempDir = TestEnv.setUp("US", fault == "no webhook setting" ? null : webhook.m_strURL, title);
-                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS, ENC_UTF8);
+                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS, TestEnv.ENC_UTF8);
                 if (fault == "no parameter")
                 {
                     report = null;
@@ -68,11 +67,11 @@ namespace AMMTREST.Tests
                 }
                 else if (fault == "header not a number")
                 {
-                    TestEnv.writeRaw(tempDir, "0000000Xsrv01", ENC_UTF8);
+                    TestEnv.writeRaw(tempDir, "0000000Xsrv01", TestEnv.ENC_UTF8);
                 }
                 else if (fault == "file shorter than its lengths")
                 {
-                    TestEnv.writeRaw(tempDir, "00000005srv0100000010Monitor", ENC_UTF8);
+                    TestEnv.writeRaw(tempDir, "00000005srv0100000010Monitor", TestEnv.ENC_UTF8);
                 }
 
                 Assert.Equal(0x02000000, CTeamsReport.sendDataToTeamsMain(report));

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text;
 using Xunit;
 
 namespace AMMTREST.Tests
@@ -12,7 +11,7 @@ namespace AMMTREST.Tests
             using (Webhook webhook = new Webhook(200))
             {
                 string tempDir = TestEnv.setUp("US", webhook.m_strURL, TestEnv.TITLE);
-                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS, new UTF8Encoding(false));
+                string report = TestEnv.writeReport(tempDir, TestEnv.FIELDS, TestEnv.ENC_UTF8);
 
                 Assert.Equal(0, TestEnv.runExe(report));
 

@@ -25,6 +25,7 @@ namespace AMMTREST.Tests
         public const string REG_PATH_ALERTMAN = @"SOFTWARE\CALTETIX\ESMAlertMan";
         public const string REG_PATH_EVENT = @"SOFTWARE\CALTETIX\NVBASE\AlertViewer\ReportTable\EventTriggerReport\EventSetting\DiskMon\00001234\MS Teams";
         public const string TITLE = "Disk alert";
+        public static readonly Encoding ENC_UTF8 = new UTF8Encoding(false);
         public static readonly string[] FIELDS = { "srv01", "Monitor", "2026/12/13", "19:30:00", "DiskFull",
             "DiskMon", "Error ( 00001234 )", "Disk C: is full", "Free some space", "Error" };
         public static readonly string[] FIELDS_JP = { "サーバ01", "監視", "2026/12/13", "19:30:00", "ディスク満杯",
