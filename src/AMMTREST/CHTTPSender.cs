@@ -41,7 +41,7 @@ namespace AMMTREST
                 Logger.log(Logger.LogLevel.REPORT_LEVEL_STANDARD, "ServicePointManager.SecurityProtocol is " + ServicePointManager.SecurityProtocol.ToString());
 
                 // Unable to detect .NET version so use ServicePointManager.SecurityProtocol setting.
-                if (ServicePointManager.SecurityProtocol != 0)
+                if (ServicePointManager.SecurityProtocol != SecurityProtocolType.SystemDefault)
                 {
                     // Bits are OR-ed in, so protocols already enabled stay enabled. Skipped when
                     // the value is 0 (SystemDefault), leaving protocol choice to the operating
@@ -66,7 +66,7 @@ namespace AMMTREST
         {
             // Stays 0x02000000 only when a non-WebException is caught, since success resets it to
             // 0 and the WebException path overwrites it.
-            int ireturn = 0x02000000;
+            int ireturn = CommonFuc.ERRCODE_FAILED_DISCARD;
 
             Logger.log(Logger.LogLevel.REPORT_LEVEL_DETAIL, "[DoRESTAPI_POST] start");
             Logger.log(Logger.LogLevel.REPORT_LEVEL_TRACE, "URL is " + strURL);
@@ -113,12 +113,12 @@ namespace AMMTREST
 
                 Logger.log(Logger.LogLevel.REPORT_LEVEL_TRACE, "[DoRESTAPI_POST] receive response: " + strRep);
 
-                ireturn = 0;
+                ireturn = CommonFuc.ERRCODE_SUCCESS;
             }
             catch (WebException e)
             {
                 //通信失敗
-                ireturn = 0x01000000 | Convert.ToInt32(e.Status) << 16;
+                ireturn = CommonFuc.ERRCODE_FAILED_RETRY | Convert.ToInt32(e.Status) << 16;
 
                 // Response is null for failures with no reply, such as name resolution or
                 // connection errors. Then the low 16 bits stay 0.
