@@ -271,7 +271,6 @@ namespace AMMTREST
         public static bool makeValueList()
         {
             bool ret = false;
-            string data = string.Empty;
             string strValue = string.Empty;
             int intLen = 0;
             int intPos = 0;
@@ -286,11 +285,11 @@ namespace AMMTREST
                 byte[] bytes = System.Text.Encoding.Default.GetBytes(m_strRptDataInTmp);
                 for (RPTDATA_INDEX index = RPTDATA_INDEX.COMPUTER; index < RPTDATA_INDEX.END; index++)
                 {
-                    string _strValue = System.Text.Encoding.Default.GetString(bytes, intPos, LENGTH_DATALEN);
+                    string strDataLen = System.Text.Encoding.Default.GetString(bytes, intPos, LENGTH_DATALEN);
                     intPos += LENGTH_DATALEN;
                     // A header that is not a number, or a file shorter than the declared lengths,
                     // throws and fails the whole report.
-                    intLen = int.Parse(_strValue);
+                    intLen = int.Parse(strDataLen);
                     strValue = string.Empty;
                     if (0 < intLen)
                     {
