@@ -156,7 +156,7 @@ namespace AMMTREST
         /// Only logs the server's error body. The result code is not changed, and read errors are
         /// swallowed.
         /// </summary>
-        private static void analyzeWebErrFromRep(HttpWebResponse reponse)
+        private static void analyzeWebErrFromRep(HttpWebResponse response)
         {
             Stream repStream = null;
             StreamReader streamReader = null;
@@ -166,7 +166,7 @@ namespace AMMTREST
             Logger.log(Logger.LogLevel.REPORT_LEVEL_DETAIL, "[analyzeWebErrFromRep] start");
             try
             {
-                repStream = reponse.GetResponseStream();
+                repStream = response.GetResponseStream();
                 streamReader = new StreamReader(repStream, Encoding.GetEncoding(ENCODING_UTF8));
                 repBody = streamReader.ReadToEnd();
                 Logger.log(Logger.LogLevel.REPORT_LEVEL_ERROR, "[analyzeWebErrFromRep] Error is " + repBody);
